@@ -1,0 +1,11 @@
+namespace Talrinor
+{
+    internal enum LicenseState
+    {
+        None,
+        NotAvailable,
+        Invalid,
+        Revoked,
+        Valid
+    }
+}
