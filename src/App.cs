@@ -21,7 +21,7 @@ namespace Talrinor
         private int unread;
         private bool licensed;
         private readonly DateTime trialStart;
-        private readonly NotifyIcon tray;
+        internal readonly NotifyIcon Tray;
         private readonly ToolStripMenuItem flickItem;
         private readonly ToolStripMenuItem indicatorItem;
 
@@ -43,7 +43,7 @@ namespace Talrinor
                 new ToolStripSeparator(),
                 new ToolStripMenuItem("終了", null, delegate { Exit(); })
             });
-            tray = new NotifyIcon
+            Tray = new NotifyIcon
             {
                 Icon = AppIcon(SystemInformation.SmallIconSize),
                 Text = "calrivel",
@@ -156,8 +156,8 @@ namespace Talrinor
         {
             Engine.Dispose();
             Indicator.Dispose();
-            tray.Visible = false;
-            tray.Dispose();
+            Tray.Visible = false;
+            Tray.Dispose();
             ExitThread();
         }
     }

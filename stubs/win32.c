@@ -445,17 +445,22 @@ int StubRun(const char *commands, char *received, int size)
     return n;
 }
 
-/* Runs the complete lines appended to WIN32STUB_INPUT since the last call. */
+/* Runs the complete lines appended to WIN32STUB_INPUT since the last call; what the file held
+   when the program started is not run. */
+static long inputDone = -1;
+
 static void pollInput(void)
 {
-    static long done;
     const char *path = getenv("WIN32STUB_INPUT");
     char line[1024];
     FILE *f;
-    if (running || !path || !(f = fopen(path, "r"))) return;
-    fseek(f, done, SEEK_SET);
+    if (running || !path) return;
+    f = fopen(path, "r");
+    if (inputDone < 0) inputDone = f && !fseek(f, 0, SEEK_END) ? ftell(f) : 0;
+    if (!f) return;
+    fseek(f, inputDone, SEEK_SET);
     while (fgets(line, sizeof line, f) && strchr(line, '\n')) {
-        done += (long)strlen(line);
+        inputDone += (long)strlen(line);
         runLines(line);
     }
     fclose(f);
