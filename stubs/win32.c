@@ -37,7 +37,7 @@ enum { WH_KEYBOARD_LL = 13, WH_MOUSE_LL = 14, VK_PACKET = 0xE7, LLKHF_INJECTED =
 /* ------------------------------------------------------------------ state */
 
 static struct { int type; HOOKPROC proc; } hooks[64];
-static int nhooks;
+static int nhooks, hooksAllowed = 1;
 static pthread_t hookThread;
 static int hookThreadSet;
 
@@ -230,7 +230,7 @@ static intptr_t callHooks(int type, int from, int code, uintptr_t wp, void *lp)
 
 uintptr_t SetWindowsHookExW(int type, HOOKPROC proc, uintptr_t module, uint32_t thread)
 {
-    if (nhooks == 64 || (type != WH_KEYBOARD_LL && type != WH_MOUSE_LL)) return 0;
+    if (!hooksAllowed || nhooks == 64 || (type != WH_KEYBOARD_LL && type != WH_MOUSE_LL)) return 0;
     if (type == WH_KEYBOARD_LL) { hookThread = pthread_self(); hookThreadSet = 1; }
     hooks[nhooks].type = type;
     hooks[nhooks].proc = proc;
@@ -414,6 +414,8 @@ static void runLine(char *line)
         if (a && b) { wins[fg].open = atoi(a); wins[fg].conv = strtol(b, NULL, 0); }
     } else if (!strcmp(cmd, "fullscreen")) {
         if ((a = strtok(NULL, sep))) fullscreen = atoi(a);
+    } else if (!strcmp(cmd, "hooks")) {
+        if ((a = strtok(NULL, sep))) hooksAllowed = atoi(a);
     } else {
         fprintf(stderr, "win32 stub: unknown command: %s\n", cmd);
     }

@@ -36,6 +36,18 @@ namespace Talrinor.Tests
         }
 
         [Fact]
+        public void AHookThatCantBeSetBecomesANoticeAndFlickStaysOff()
+        {
+            Ui.Run(app =>
+            {
+                app.SetFlick(true);
+                Assert.False(app.FlickOn);
+                Assert.Single(app.Notices);
+                Assert.Equal("s", Ui.Keys("key S"));
+            }, () => Ui.Keys("hooks 0"));
+        }
+
+        [Fact]
         public void LicenceCodesAreNotAvailableAndNothingIsStored()
         {
             Ui.Run(app =>

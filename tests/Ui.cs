@@ -43,7 +43,7 @@ namespace Talrinor.Tests
                     App app = null;
                     try
                     {
-                        Keys("focus 1\nlayout 0411\nime 1 0x19\nfullscreen 0\nmouse 1 1");
+                        Keys("focus 1\nlayout 0411\nime 1 0x19\nfullscreen 0\nhooks 1\nmouse 1 1");
                         if (Native.IsToggled(KeySender.VK_CAPITAL)) { Keys("inject Caps 0"); }
                         Settings.Set("License", "TrialStart", DateTime.UtcNow.ToString("o"));
                         if (setup != null) { setup(); }
