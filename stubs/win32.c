@@ -433,18 +433,13 @@ static void runLines(const char *commands)
 /* For tests: runs the commands and gives what the focused window received meanwhile (UTF-8). */
 int StubRun(const char *commands, char *received, int size)
 {
-    char *outer = sink;
-    size_t outerLen = sinkLen, outerCap = sinkCap;
     received[0] = 0;
     sink = received;
     sinkLen = 0;
     sinkCap = (size_t)size;
     runLines(commands);
-    int n = (int)sinkLen;
-    sink = outer;
-    sinkLen = outerLen;
-    sinkCap = outerCap;
-    return n;
+    sink = NULL;
+    return (int)sinkLen;
 }
 
 /* Runs the complete lines appended to WIN32STUB_INPUT since the last call; what the file held
