@@ -148,17 +148,17 @@ namespace Talrinor
             foreach (char c in s)
             {
                 // VkKeyScanEx returns -1 when the layout has no key for the character. Such
-                // characters, and all non-ASCII ones, are sent as Unicode.
+                // characters, those that need Ctrl or Alt (AltGr), and all non-ASCII ones are sent
+                // as Unicode.
                 short r = c < 128 ? Native.VkKeyScanEx(c, hkl) : (short)-1;
-                if (r == -1)
+                if (r == -1 || (r & 0x600) != 0)
                 {
                     buf.Add(UnicodeInput(c, false));
                     buf.Add(UnicodeInput(c, true));
                     continue;
                 }
                 ushort vk = (ushort)(r & 0xFF);
-                // Bit 0x100 of the high byte means Shift is needed. Other modifier bits, such as
-                // Ctrl or Alt, are not applied.
+                // Bit 0x100 of the high byte means Shift is needed.
                 bool shift = (r & 0x100) != 0;
                 if (shift) { AddKey(buf, VK_SHIFT, false, hkl); }
                 AddTap(buf, vk, hkl);

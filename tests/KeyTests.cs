@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -78,6 +79,12 @@ namespace Talrinor.Tests
                 // かなへ戻す。CapsLock 中のかなは一時的に解除して打つ
                 Assert.Equal("{Caps}ka{Caps}", Ui.Keys("key Caps S"));
                 Ui.Pump(700);
+                Assert.Equal("{Caps}", Ui.Keys("down LShift\nkey Caps\nup LShift"));
+                // 起動から約25日を過ぎると TickCount は負になり、記録した 0 との差も負になる
+                foreach (string name in new[] { "lastCapsTime", "gShiftCapsTime" })
+                    typeof(Engine).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)
+                        .SetValue(app.Engine, Environment.TickCount + 1000000000);
+                Assert.Equal("s", Ui.Keys("key Caps S"));
                 Assert.Equal("{Caps}", Ui.Keys("down LShift\nkey Caps\nup LShift"));
             });
         }
