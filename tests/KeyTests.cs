@@ -81,7 +81,7 @@ namespace Talrinor.Tests
                 Ui.Pump(700);
                 Assert.Equal("{Caps}", Ui.Keys("down LShift\nkey Caps\nup LShift"));
                 // 起動から約25日を過ぎると TickCount は負になり、記録した 0 との差も負になる
-                foreach (string name in new[] { "lastCapsTime", "gShiftCapsTime" })
+                foreach (string name in new[] { "lastCapsTime", "shiftCapsTime" })
                     typeof(Engine).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)
                         .SetValue(app.Engine, Environment.TickCount + 1000000000);
                 Assert.Equal("s", Ui.Keys("key Caps S"));
