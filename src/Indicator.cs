@@ -382,7 +382,7 @@ namespace Talrinor
                 return;
             }
             // WM_DISPLAYCHANGE
-            if (m.Msg == 126)
+            if (m.Msg == 0x007E)
             {
                 // The monitor layout may not be settled yet when the message arrives, so the clamp
                 // waits 1.5 s. Each display change starts its own one-shot timer, which disposes
